@@ -1,7 +1,6 @@
 using BepInEx.Logging;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using HarmonyLib;
-using Il2CppSystem.Reflection;
 using UnityEngine;
 namespace NaiLongFogSkins
 {

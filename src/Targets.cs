@@ -233,7 +233,7 @@ namespace NaiLongFogSkins {
                 if (mesh == null) continue;
                 // Shadow-only renderers are skipped because they only cast shadows and are not
                 // drawn.
-                if (r.shadowCastingMode == UnityEngine.Rendering.ShadowCastingMode.ShadowOnly) continue;
+                if (r.shadowCastingMode == UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly) continue;
                 stock.Add((r, mesh));
             }
             if (stock.Count == 0) {
