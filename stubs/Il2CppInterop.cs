@@ -35,7 +35,7 @@ namespace Il2CppSystem.Collections.Generic
         private readonly System.Collections.Generic.List<T> items = new System.Collections.Generic.List<T>();
 
         public int Count { get { return items.Count; } }
-        public T this[int index] { get { return items[index]; } set { items[index] = value; } }
+        public T this[int index] { get { return items[index]; } }
 
         public void Add(T item) { items.Add(item); }
         public void Clear() { items.Clear(); }
