@@ -127,8 +127,9 @@ static class Assets
         }
         catch
         {
-            // Everything created so far is destroyed and parts stays null, so the next call
-            // retries the load.
+            // Everything created so far is destroyed and leaves the glow list, and parts stays
+            // null, so the next call retries the load.
+            glow.RemoveAll(owned.Contains);
             foreach (var o in owned) Object.Destroy(o);
             throw;
         }
