@@ -95,7 +95,7 @@ public sealed class BatchVisual : MonoBehaviour
             behaviour.Product = product;
             behaviour.deployed = deployedForm;
             if (changedMesh) {
-                behaviour.framesRead = false;
+                behaviour.framesRead = false; behaviour.skipLogged = false;
                 behaviour.liftTotal = 0f;
                 // This undoes earlier lifts so the position agrees with liftTotal, which restarts
                 // at zero.
@@ -217,7 +217,7 @@ public sealed class BatchVisual : MonoBehaviour
                 && Mathf.Abs(b.m10) <= eps && Mathf.Abs(b.m12) <= eps
                 && Mathf.Abs(b.m20) <= eps && Mathf.Abs(b.m21) <= eps;
             if (!identity) {
-                // skipLogged also stops every later check for this visual.
+                // skipLogged also stops every later check until Attach brings a new mesh or host.
                 framesRead = true; skipLogged = true;
                 Plugin.LogSource.LogInfo($"SKIN_GROUND_SKIP host={(original != null ? original.name : "?")} "
                     + "reason=rotated-bake (the axis-minimum comparison is only proven for an identity bake)");
@@ -253,7 +253,7 @@ public sealed class BatchVisual : MonoBehaviour
         // 0.02 uses the 0.05 floor and lifts 0.05 per frame.
         float lift = Mathf.Clamp(-sink, -height, height);
         // The budget counts the net total, so opposite lifts cancel. For example, a total of 0.22
-        // plus a lift of 0.05 gives 0.27, which is refused, and checks stop from then on.
+        // plus a lift of 0.05 gives 0.27, which is refused, and checks stop until a new mesh or host.
         if (Mathf.Abs(liftTotal + lift) > 0.25f) {
             if (!skipLogged) {
                 skipLogged = true;
