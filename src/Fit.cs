@@ -67,13 +67,13 @@ internal static class Fit
     /// </summary>
     internal static Sizing For(string? visualName)
     {
-        var roster = visualName ?? "";
-        if (roster.EndsWith("(Clone)", System.StringComparison.Ordinal))
-            roster = roster[..^7].TrimEnd();
+        var name = visualName ?? "";
+        if (name.EndsWith("(Clone)", System.StringComparison.Ordinal))
+            name = name[..^7].TrimEnd();
 
-        return roster.EndsWith("_Pickup", System.StringComparison.Ordinal) ? Sizing.Height :
-            roster == "Consumable_FogRepeller" ? Sizing.Proportional :
-            roster == "Consumable_FogRepeller_Activated" ? Sizing.Capped : Mode;
+        return name.EndsWith("_Pickup", System.StringComparison.Ordinal) ? Sizing.Height :
+            name == "Consumable_FogRepeller" ? Sizing.Proportional :
+            name == "Consumable_FogRepeller_Activated" ? Sizing.Capped : Mode;
     }
 
     internal static void Require(bool ok, string why) { if (!ok) throw new System.InvalidOperationException(why); }
@@ -211,7 +211,7 @@ internal static class Fit
     {
         var support = SupportBox(stock, calib, out var measured);
         var calibAnchor = calib != null && calib.HasContact ? calib.ContactPoint : Vector3.zero;
-        var key = Key(tag, mode, fill, support, measured, bake, calib != null && calib.HasContact, calibAnchor, Parts_Count(parts));
+        var key = Key(tag, mode, fill, support, measured, bake, calib != null && calib.HasContact, calibAnchor, PartCount(parts));
         var replacing = false;
         if (cache.TryGetValue(key, out var hit) && hit != null && hit.Mesh != null)
         {
@@ -328,9 +328,9 @@ internal static class Fit
             var capFactor = 1f;
             if (capped)
             {
-                var awayFromCompatiblePlane = calib != null && calib.HasContact && artCloud.Points.Count > 0;
-                var normal = awayFromCompatiblePlane ? calib!.ContactNormal.normalized : Vector3.up;
-                var anchor = awayFromCompatiblePlane
+                var hasContact = calib != null && calib.HasContact && artCloud.Points.Count > 0;
+                var normal = hasContact ? calib!.ContactNormal.normalized : Vector3.up;
+                var anchor = hasContact
                     ? ContactPoint(artCloud, scale, shift, normal)
                     : new Vector3(support.center.x, support.min.y, support.center.z);
                 var cap = mode == Sizing.Capped ? Cap(support, artBox, 1f) : Cap(support, artBox, fill);
@@ -342,7 +342,7 @@ internal static class Fit
                 // stays fixed. A placed point q becomes anchor + (q - anchor) * capFactor.
                 shift = anchor + (shift - anchor) * capFactor;
                 scale *= capFactor;
-                if (awayFromCompatiblePlane)
+                if (hasContact)
                 {
                     plane = Vector3.Dot(ContactPoint(artCloud, scale, shift, normal), normal) - Vector3.Dot(calib!.ContactPoint, normal);
                     dist3 = NearestTo(artCloud, scale, shift, calib.ContactPoint);
@@ -405,7 +405,7 @@ internal static class Fit
     {
         var staging = new GameObject("NaiLong.legacy");
         var nodes = new List<GameObject>();
-        Mesh? cacheOwned = null;
+        Mesh? combinedTransfer = null;
         try
         {
             staging.SetActive(false);
@@ -439,17 +439,17 @@ internal static class Fit
                     // Only the dominant horizontal axis toward the grip is used.
                     var axis = Mathf.Abs(outward.x) >= Mathf.Abs(outward.z) ? new Vector3(Mathf.Sign(outward.x), 0, 0) : new Vector3(0, 0, Mathf.Sign(outward.z));
                     var face = Mathf.Max(Mathf.Abs(axis.x) > 0 ? boxUnion.size.x : 0, Mathf.Abs(axis.z) > 0 ? boxUnion.size.z : 0) * 0.5f;
-                    var backX = float.MinValue;
+                    var farEdge = float.MinValue;
                     for (var i = 0; i < artCloud.Points.Count; i++)
                     {
                         var p = artCloud.Points[i];
                         var positionInAxis = (p.x * scale.x + shift.x) * axis.x + (p.z * scale.z + shift.z) * axis.z;
-                        if (positionInAxis > backX) backX = positionInAxis;
+                        if (positionInAxis > farEdge) farEdge = positionInAxis;
                     }
                     // The push closes the gap between the art's far edge and the support face on
                     // the grip side, clamped to 0..0.04, so it never moves the art inward.
                     // Example: a face at 0.1 and an art edge at 0.07 give a push of 0.03.
-                    var push = Mathf.Clamp(Vector3.Dot(boxUnion.center, axis) + face - backX, 0, 0.04f);
+                    var push = Mathf.Clamp(Vector3.Dot(boxUnion.center, axis) + face - farEdge, 0, 0.04f);
                     if (push > 1e-5f) shift += axis * push;
                 }
             }
@@ -458,7 +458,7 @@ internal static class Fit
             for (var i = 0; i < parts.Length; i++)
                 combine[i] = new CombineInstance { mesh = parts[i].Mesh, subMeshIndex = 0, transform = bake * placement * relative[i] };
             var combined = new Mesh { name = "NaiLong.legacy." + System.Math.Abs(tag.GetHashCode() % 100_000), indexFormat = IndexFormat.UInt32 };
-            cacheOwned = combined;
+            combinedTransfer = combined;
             combined.CombineMeshes(combine, mergeSubMeshes: false, useMatrices: true, hasLightmapData: false);
             combined.RecalculateBounds();
             var materials = new Material[parts.Length];
@@ -467,18 +467,18 @@ internal static class Fit
             // Legacy products are never cached; the caller owns the returned mesh.
             var legacyProduct = new Product(combined, materials, boxUnion, placed, scale, shift, 0, 0, 0, "legacy/" + used, false, "legacy", bake);
             artSource = artBox.size;
-            cacheOwned = null;
+            combinedTransfer = null;
             Plugin.LogSource.LogInfo($"FIT_LEGACY {tag} support={D(boxUnion)} art={D(placed)} scale={V(scale)}");
             return legacyProduct;
         }
         finally
         {
-            if (cacheOwned != null) Object.Destroy(cacheOwned);
+            if (combinedTransfer != null) Object.Destroy(combinedTransfer);
             if (staging != null) Object.Destroy(staging);
         }
     }
 
-    private static int Parts_Count(Assets.Part[]? parts) => parts == null ? 0 : parts.Length;
+    private static int PartCount(Assets.Part[]? parts) => parts == null ? 0 : parts.Length;
 
     private static float Footprint(Bounds stockBox, Bounds art, float fill)
     {
