@@ -224,7 +224,6 @@ internal static class Fit
         Targets.Stats.Builds++;
 
         var staging = new GameObject("NaiLong.staging");
-        var nodes = new List<GameObject>();
         Mesh? combinedTransfer = null;
         try
         {
@@ -239,7 +238,6 @@ internal static class Fit
                 n.transform.SetParent(staging.transform, false);
                 n.AddComponent<MeshFilter>().sharedMesh = parts[i].Mesh;
                 n.AddComponent<MeshRenderer>().sharedMaterial = parts[i].Material;
-                nodes.Add(n);
                 art[i] = new Support.Part(n.transform, parts[i].Mesh);
                 relative[i] = Relative(staging.transform, n.transform);
             }
@@ -404,7 +402,6 @@ internal static class Fit
         Vector3? grip, float fill = 0.95f)
     {
         var staging = new GameObject("NaiLong.legacy");
-        var nodes = new List<GameObject>();
         Mesh? combinedTransfer = null;
         try
         {
@@ -417,7 +414,6 @@ internal static class Fit
                 n.transform.SetParent(staging.transform, false);
                 n.AddComponent<MeshFilter>().sharedMesh = parts[i].Mesh;
                 n.AddComponent<MeshRenderer>().sharedMaterial = parts[i].Material;
-                nodes.Add(n);
                 art[i] = new Support.Part(n.transform, parts[i].Mesh);
                 relative[i] = Relative(staging.transform, n.transform);
             }
