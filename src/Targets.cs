@@ -294,12 +294,11 @@ namespace NaiLongFogSkins {
             string grip = "none";
             var marker = HandMarker(visual);
             if (marker != null) {
-                var sMatGrip = Support.Relative(visual, marker);
-                var p1 = sMatGrip.MultiplyPoint3x4(Vector3.zero);
+                var markerPoint = Support.Relative(visual, marker).MultiplyPoint3x4(Vector3.zero);
                 // The grip text only feeds the log line below.
                 grip = cal != null && cal.HasContact
-                    ? $"marker={Fit.V(p1)}->surface={Vector3.Distance(p1, cal.ContactPoint):F4}"
-                    : "marker=" + Fit.V(p1);
+                    ? $"marker={Fit.V(markerPoint)}->surface={Vector3.Distance(markerPoint, cal.ContactPoint):F4}"
+                    : "marker=" + Fit.V(markerPoint);
             }
 
             var sizing = Fit.For(Bare(visual.name));
@@ -341,8 +340,7 @@ namespace NaiLongFogSkins {
             var node = frame.Find("NaiLong.Visual");
             HiddenStock.Apply(visual, node, host.transform);
             if (nativeGear) {
-                var receipt = frame.Find("NaiLong.Visual");
-                var renderer = receipt == null ? null : receipt.GetComponent<MeshRenderer>();
+                var renderer = node == null ? null : node.GetComponent<MeshRenderer>();
                 var material = renderer != null && renderer.sharedMaterials.Length > 0
                     ? renderer.sharedMaterials[0] : null;
                 Plugin.LogSource.LogInfo($"SKIN_FP receipt id={id} visual={Bare(visual.name)} " +
@@ -350,9 +348,9 @@ namespace NaiLongFogSkins {
                     $"skinShader={(material != null && material.shader != null ? material.shader.name : "?")} " +
                     $"source={FpGearMaterial.TemplateSource} " +
                     $"material={(material == null ? "?" : material.name)} " +
-                    $"layer={(receipt == null ? -1 : receipt.gameObject.layer)}/{(host == null ? -1 : host.gameObject.layer)} " +
-                    $"parent={(receipt == null || receipt.parent == null ? "?" : receipt.parent.name)} " +
-                    $"offset={(receipt == null ? -1f : receipt.localPosition.magnitude):F6} " +
+                    $"layer={(node == null ? -1 : node.gameObject.layer)}/{(host == null ? -1 : host.gameObject.layer)} " +
+                    $"parent={(node == null || node.parent == null ? "?" : node.parent.name)} " +
+                    $"offset={(node == null ? -1f : node.localPosition.magnitude):F6} " +
                     $"slots={(renderer == null ? 0 : renderer.sharedMaterials.Length)} " +
                     $"switch={(nativeFpMaterial ? 1 : 0)}");
             }
