@@ -63,7 +63,7 @@ namespace NaiLongFogSkins
         /// </summary>
         internal static bool Applies(uint id, string visualName)
         {
-            return id == 117U && visualName == FpVisual;
+            return id == Targets.ConsumableFogRepeller && visualName == FpVisual;
         }
 
         /// <summary>
