@@ -302,9 +302,7 @@ namespace NaiLongFogSkins
         /// </summary>
         internal static string Describe(Material template, Material[] made, Material[] skin)
         {
-            // This local function hides the Enable constant inside Describe, which is why the
-            // constant is spelled FpGearMaterial.Enable below.
-            string Enable(Material m, string name)
+            string Float(Material m, string name)
             {
                 return m != null && m.HasProperty(name)
                     ? m.GetFloat(name).ToString("F0", System.Globalization.CultureInfo.InvariantCulture)
@@ -343,8 +341,8 @@ namespace NaiLongFogSkins
                 + " shader=" + (c.shader != null ? c.shader.name : "?")
                 + " template=" + (template != null && template.shader != null ? template.shader.name : "?")
                 + " passes=" + (c.shader != null ? c.shader.passCount.ToString() : "?")
-                + " supports=" + Enable(c, Supports)
-                + " enable=" + Enable(c, FpGearMaterial.Enable)
+                + " supports=" + Float(c, Supports)
+                + " enable=" + Float(c, Enable)
                 + " fpsKeyword=" + c.IsKeywordEnabled(Keyword)
                 + " emissive=" + emissive + "/" + made.Length
                 + " slots=" + made.Length
@@ -353,7 +351,7 @@ namespace NaiLongFogSkins
                 + " gloss=" + Tex(c, "_MetallicGlossMap")
                 + " emissiveMap=" + Tex(c, EmissiveMap)
                 + " emissiveColor=" + Color(c, EmissiveColor)
-                + " enableEmissive=" + Enable(c, EnableEmissive);
+                + " enableEmissive=" + Float(c, EnableEmissive);
         }
 
         // ---- configuration ----
@@ -371,8 +369,8 @@ namespace NaiLongFogSkins
             Color skinTint = skin.HasProperty("_Color") ? skin.color : Color.white;
             if (m.HasProperty("_MainTex"))
             {
-                m.SetTexture("_MainTex", (Texture)(skinMain != null
-                    ? Tinted(skinMain, skinTint) : TintOf(skinTint)));
+                m.SetTexture("_MainTex", skinMain != null
+                    ? Tinted(skinMain, skinTint) : TintOf(skinTint));
             }
             // Gear specularity is neutralised: the normal map is cleared and the
             // metallic/gloss map is replaced by a fully black matte pixel with
@@ -380,12 +378,12 @@ namespace NaiLongFogSkins
             // fallback values drives the specular. Emission is switched off.
             if (m.HasProperty("_BumpMap"))
             {
-                m.SetTexture("_BumpMap", (Texture)null);
+                m.SetTexture("_BumpMap", null);
             }
             if (m.HasProperty("_MetallicGlossMap"))
             {
                 // One shared black pixel, alpha 0 included, drives the specular from the map.
-                m.SetTexture("_MetallicGlossMap", (Texture)Matte);
+                m.SetTexture("_MetallicGlossMap", Matte);
             }
             // Set even when the clone lacks the map property; a keyword on an undeclared feature
             // has no effect.
@@ -393,7 +391,7 @@ namespace NaiLongFogSkins
             m.DisableKeyword(Emissive);
             if (m.HasProperty(EmissiveMap))
             {
-                m.SetTexture(EmissiveMap, (Texture)null);
+                m.SetTexture(EmissiveMap, null);
             }
             if (m.HasProperty(EmissiveColor))
             {
